@@ -38,17 +38,6 @@ namespace TorriTec.Launcher
         internal const string BrandedName = "dorvedor.exe";
     }
 
-    internal enum EndpointSource
-    {
-        /// <summary>
-        /// Signed is the zero value, so a default EndpointSource field reads as Signed, not
-        /// Fallback. Reordering the members changes that default.
-        /// </summary>
-        Signed,
-        Cached,
-        Fallback
-    }
-
     internal delegate DeviceProfilePostResult DeviceProfilePost(byte[] body, int timeoutMilliseconds, string deviceKeyId);
 
     internal interface ICrashReportHttpClient

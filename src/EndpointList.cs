@@ -559,7 +559,13 @@ namespace TorriTec.Launcher {
     }
 
     /// <summary>How the address for a session was determined.</summary>
-    internal enum EndpointSource { SignedList, LastKnownGood, Fallback }
+    internal enum EndpointSource {
+        /// <summary>
+        /// SignedList is the zero value, so a default EndpointSource field reads as SignedList, not
+        /// Fallback. Reordering the members changes that default.
+        /// </summary>
+        SignedList, LastKnownGood, Fallback
+    }
 
     /// <summary>The address chosen for a session together with the reason it
     /// was accepted.</summary>

@@ -512,7 +512,9 @@ namespace TorriTec.Launcher
             // system drive. Example: "D:\Downloads\Dorvedor" gives "D:\games\torritec".
             if (drive == null || drive.Length < 3 || drive[1] != ':')
             {
-                drive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+                // Where there is no system folder (Mono), the root's own drive is kept.
+                string system = Environment.GetFolderPath(Environment.SpecialFolder.System);
+                if (system.Length != 0) drive = Path.GetPathRoot(system);
             }
             return Path.Combine(drive, InstallSubdirectory);
         }

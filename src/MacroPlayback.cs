@@ -73,7 +73,7 @@ void AcceptAck(){awaiting=0;sentClockKnown=false;if(consuming){consuming=false;C
 bool CheckSafety(MacroFeedback feedback){
 if(feedback!=null&&feedback.Connected&&feedback.InWorld&&!feedback.TextInput)return true;
 string reason=feedback==null||!feedback.Connected?"Нет связи с клиентом":feedback.TextInput?"Макрос остановлен: открыт ввод текста":"Макрос остановлен: персонаж вне мира";
-MacroStopReason cause=feedback==null||!feedback.Connected?MacroStopReason.TransportError:feedback.TextInput?MacroStopReason.TextInput:MacroStopReason.OutOfWorld;
+MacroStopReason cause=feedback==null||!feedback.Connected?MacroStopReason.TransportError:feedback.TextInput?MacroStopReason.TextInput:MacroStopReason.WorldUnavailable;
 Abort(reason,cause);
 // An acknowledgement for a pending clear is still accepted on unsafe feedback, so the clear does
 // not time out.
