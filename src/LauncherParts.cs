@@ -80,6 +80,34 @@ namespace TorriTec.Launcher {
             }
             return outcome;
         }
+
+        /// <summary>
+        /// The preferred endpoint when the list has it; else the reachable endpoint with the lowest
+        /// round trip, the higher weight breaking ties; else the heaviest endpoint. probe says how
+        /// the chosen endpoint answered (UsedTls only after a TLS handshake).
+        /// </summary>
+        public static GameEndpoint Choose(EndpointList list, RoutePreference preference, out EndpointProbeResult probe) {
+            GameEndpoint best = null;
+            probe = new EndpointProbeResult();
+            foreach (GameEndpoint endpoint in list.Endpoints) {
+                if (!preference.IsAuto && endpoint.Id == preference.RouteId) {
+                    probe = GameTlsRelay.ProbeEndpoint(endpoint, preference.UseTls);
+                    return endpoint;
+                }
+            }
+            foreach (GameEndpoint endpoint in list.Endpoints) {
+                EndpointProbeResult result = GameTlsRelay.ProbeEndpoint(endpoint, preference.UseTls);
+                bool better = best == null
+                    || (result.Reachable && !probe.Reachable)
+                    || (result.Reachable == probe.Reachable && result.Reachable && result.RttMs < probe.RttMs)
+                    || (result.Reachable == probe.Reachable && (!result.Reachable || result.RttMs == probe.RttMs) && endpoint.Weight > best.Weight);
+                if (better) {
+                    best = endpoint;
+                    probe = result;
+                }
+            }
+            return best;
+        }
     }
 
     internal static class WebsiteNews {

@@ -1,33 +1,6 @@
 using System;
-using System.Net;
-using System.Threading;
 
 namespace TorriTec.Launcher {
-    internal sealed class BootstrapManifest { }
-
-    internal sealed class UpdateClient {
-        /// <summary>TLS 1.2 and 1.3 for https update addresses.</summary>
-        public static void ConfigureTransport() {
-            try {
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288);
-            } catch (NotSupportedException) {
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType)3072;
-            }
-        }
-
-        public UpdateClient(LauncherConfig config, string root) {
-            throw new NotSupportedException("Updates come with issue 3.");
-        }
-
-        public BootstrapManifest FetchBootstrapManifest(CancellationToken cancel) {
-            throw new NotSupportedException("Updates come with issue 3.");
-        }
-
-        public void InstallBootstrap(BootstrapManifest manifest, Action<UpdateProgress> report, CancellationToken cancel) {
-            throw new NotSupportedException("Updates come with issue 3.");
-        }
-    }
-
     internal sealed class LauncherForm : System.Windows.Forms.Form {
         public LauncherForm(LauncherConfig config, string root, Skin skin) {
             throw new NotSupportedException("The update window comes with issue 6.");
