@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
+using System.Xml;
 
 namespace TorriTec.Launcher {
     /// <summary>
@@ -259,9 +260,51 @@ namespace TorriTec.Launcher {
         }
     }
 
+    /// <summary>
+    /// Oscar XML .amc files: the KeyDown script's "KeyDown KEY [1]", "KeyUp KEY [1]" and "Delay N ms"
+    /// lines, with keys from MacroKeys. RepeatType must be 0 and the KeyUp script empty; repetition is
+    /// set with the slot's mode instead.
+    /// </summary>
     internal static class MacroAmcImporter {
         public static MacroSlot Import(string path) {
-            throw new NotSupportedException("Importing .amc files comes with issue 4.");
+            XmlDocument document = new XmlDocument { XmlResolver = null };
+            try {
+                document.Load(path);
+            } catch (XmlException ex) {
+                throw new MacroValidationException("The file is not Oscar XML .amc: " + ex.Message);
+            }
+            XmlNode script = document.SelectSingleNode("//KeyDown/Syntax");
+            if (script == null) throw new MacroValidationException("The file has no KeyDown script.");
+            foreach (XmlNode repeat in document.SelectNodes("//RepeatType"))
+                if (repeat.InnerText.Trim() != "0")
+                    throw new MacroValidationException("RepeatType " + repeat.InnerText.Trim() + " is not supported; only 0 is.");
+            XmlNode release = document.SelectSingleNode("//KeyUp/Syntax");
+            if (release != null && release.InnerText.Trim().Length != 0)
+                throw new MacroValidationException("The KeyUp script must be empty.");
+            List<MacroStep> steps = new List<MacroStep>();
+            foreach (string raw in script.InnerText.Split('\n')) {
+                string[] words = raw.Split(new[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0) continue;
+                int milliseconds;
+                if (words[0] == "Delay" && words.Length == 3 && words[2] == "ms"
+                    && int.TryParse(words[1], NumberStyles.None, CultureInfo.InvariantCulture, out milliseconds)) {
+                    steps.Add(new MacroStep { Action = "delay", Milliseconds = milliseconds });
+                    continue;
+                }
+                if ((words[0] != "KeyDown" && words[0] != "KeyUp") || words.Length < 2 || words.Length > 3 || (words.Length == 3 && words[2] != "1"))
+                    throw new MacroValidationException("Unsupported .amc command: " + raw.Trim());
+                MacroKey key = null;
+                foreach (MacroKey candidate in MacroKeys.All)
+                    if (string.Equals(candidate.Name, words[1], StringComparison.OrdinalIgnoreCase)) key = candidate;
+                if (key == null) throw new MacroValidationException("Unknown key in .amc file: " + words[1]);
+                steps.Add(new MacroStep { Action = words[0] == "KeyDown" ? "keyDown" : "keyUp", Code = key.ScanCode });
+            }
+            MacroSlot slot = new MacroSlot { Name = Path.GetFileNameWithoutExtension(path), Enabled = steps.Count > 0,
+                TriggerKey = 0, Mode = "once", Steps = steps };
+            MacroProfile check = MacroProfile.CreateDefault();
+            check.Slots[0] = slot;
+            MacroValidator.Validate(check);
+            return slot;
         }
     }
 }

@@ -6,12 +6,6 @@ namespace TorriTec.Launcher {
             throw new NotSupportedException("The update window comes with issue 6.");
         }
     }
-
-    internal static class MacroPreviewProgram {
-        public static int Run(string[] args) {
-            throw new NotSupportedException("The macro preview comes with issue 4.");
-        }
-    }
 }
 
 namespace TorriTec.ClientRelease {
