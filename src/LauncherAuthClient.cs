@@ -232,12 +232,13 @@ namespace TorriTec.Launcher {
                 request.Headers["X-Dorvedor-Timestamp"] = timestamp.ToString(CultureInfo.InvariantCulture);
                 request.Headers["X-Dorvedor-Nonce"] = nonce;
                 request.Headers["X-Dorvedor-Signature"] = Convert.ToBase64String(signature);
-                using (var stream = request.GetRequestStream()) {
-                    stream.Write(body, 0, body.Length);
-                }
                 int statusCode;
                 byte[] raw;
                 try {
+                    // Connecting happens here, so a refused or unreachable server is a network error too.
+                    using (var stream = request.GetRequestStream()) {
+                        stream.Write(body, 0, body.Length);
+                    }
                     using (var httpResponse = (HttpWebResponse)request.GetResponse()) {
                         statusCode = (int)httpResponse.StatusCode;
                         raw = ReadBounded(httpResponse.GetResponseStream(), MaxResponseBytes);

@@ -9,12 +9,6 @@ namespace TorriTec.Launcher {
 }
 
 namespace TorriTec.ClientRelease {
-    internal static class GuardedLauncherMode3 {
-        public static byte[] SignDeviceProfile(uint slot, Func<byte[], byte[]> messageForSpki, out byte[] spki) {
-            throw new NotSupportedException("Device-key signing comes with issue 5.");
-        }
-    }
-
     internal static class GuardPresentation {
         public static IDisposable Start(string[] args) {
             throw new NotSupportedException("The game session comes with issue 7.");

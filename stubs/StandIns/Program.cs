@@ -14,7 +14,14 @@ namespace TorriTec.StandIns {
                 Console.WriteLine("update server on " + server.Address + " serving " + args[1]);
                 Thread.Sleep(Timeout.Infinite);
             }
-            Console.Error.WriteLine("usage: StandIns update-server FOLDER PORT [--ignore-range]");
+            if (args.Length == 4 && args[0] == "auth-backend") {
+                AuthBackend backend = new AuthBackend(int.Parse(args[1], CultureInfo.InvariantCulture), args[2], args[3]);
+                backend.Start();
+                Console.WriteLine("account backend on " + backend.Address + " with account " + args[2]);
+                Thread.Sleep(Timeout.Infinite);
+            }
+            Console.Error.WriteLine("usage: StandIns update-server FOLDER PORT [--ignore-range]\n"
+                + "       StandIns auth-backend PORT ACCOUNT PASSWORD");
             return 2;
         }
     }
