@@ -110,9 +110,32 @@ namespace TorriTec.Launcher {
         }
     }
 
+    internal sealed class NewsItem {
+        public string Date;
+        public string Title;
+    }
+
     internal static class WebsiteNews {
         /// <summary>The default website address; launcher.ini's websiteurl replaces it.</summary>
         public const string SiteRoot = "https://www.example.com/";
+        public const string FileName = "news.json";
+
+        /// <summary>news.json under the website address: [{"date":"12.12","title":"..."}].</summary>
+        public static List<NewsItem> Fetch(string websiteUrl) {
+            Uri site = new Uri(websiteUrl.EndsWith("/", StringComparison.Ordinal) ? websiteUrl : websiteUrl + "/");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(site, FileName));
+            request.Timeout = 10000;
+            string text;
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8))
+                text = reader.ReadToEnd();
+            List<NewsItem> news = new List<NewsItem>();
+            foreach (object item in Json.AsArray(Json.Parse(text))) {
+                Dictionary<string, object> row = Json.AsObject(item);
+                news.Add(new NewsItem { Date = Convert.ToString(row["date"], CultureInfo.InvariantCulture), Title = Convert.ToString(row["title"], CultureInfo.InvariantCulture) });
+            }
+            return news;
+        }
     }
 
     /// <summary>The launcher's own chrome is Russian or English.</summary>
@@ -135,6 +158,9 @@ namespace TorriTec.Launcher {
         public static readonly Color NewsTitle = Color.FromArgb(240, 226, 186);
         public static readonly Color LinkHover = Color.FromArgb(255, 230, 160);
         public static readonly Color BarBottom = Color.FromArgb(120, 92, 48);
+        public static readonly Color Link = Color.FromArgb(214, 176, 96);
+        public static readonly Color Menu = Color.FromArgb(28, 22, 16);
+        public static readonly Color Disabled = Color.FromArgb(96, 88, 76);
     }
 
     /// <summary>A painted, clickable area of a borderless window.</summary>
@@ -154,6 +180,7 @@ namespace TorriTec.Launcher {
     internal sealed class Skin : IDisposable {
         public Icon App;
         public Image InstallerBackground;
+        public Image LauncherBackground;
         public Image CloseNormal;
         public Image CloseHover;
         public Image BarTrough;
@@ -163,6 +190,7 @@ namespace TorriTec.Launcher {
             Skin skin = new Skin();
             skin.App = LoadIcon("app.ico");
             skin.InstallerBackground = LoadImage("installer.png");
+            skin.LauncherBackground = LoadImage("launcher.png");
             skin.CloseNormal = LoadImage("close.png");
             skin.CloseHover = LoadImage("close-hover.png");
             skin.BarTrough = LoadImage("bar-trough.png");
@@ -189,7 +217,7 @@ namespace TorriTec.Launcher {
         }
 
         public void Dispose() {
-            foreach (IDisposable part in new IDisposable[] { App, InstallerBackground, CloseNormal, CloseHover, BarTrough, BarFill })
+            foreach (IDisposable part in new IDisposable[] { App, InstallerBackground, LauncherBackground, CloseNormal, CloseHover, BarTrough, BarFill })
                 if (part != null) part.Dispose();
         }
     }

@@ -1,13 +1,5 @@
 using System;
 
-namespace TorriTec.Launcher {
-    internal sealed class LauncherForm : System.Windows.Forms.Form {
-        public LauncherForm(LauncherConfig config, string root, Skin skin) {
-            throw new NotSupportedException("The update window comes with issue 6.");
-        }
-    }
-}
-
 namespace TorriTec.ClientRelease {
     internal static class GuardPresentation {
         public static IDisposable Start(string[] args) {
