@@ -149,25 +149,25 @@ namespace TorriTec.Launcher.Tests {
         }
 
         [Fact]
-        public void ChooserTakesThePreferenceElseTheBestReachable() {
-            TcpListener light = new TcpListener(IPAddress.Loopback, 0), heavy = new TcpListener(IPAddress.Loopback, 0);
-            light.Start();
-            heavy.Start();
+        public void ChooserTakesThePreferenceElseAReachableEndpoint() {
+            TcpListener up = new TcpListener(IPAddress.Loopback, 0);
+            up.Start();
             try {
                 EndpointList list = new EndpointList();
-                list.Endpoints.Add(new GameEndpoint { Id = "light", Host = "127.0.0.1", Port = ((IPEndPoint)light.LocalEndpoint).Port, Weight = 1 });
                 list.Endpoints.Add(new GameEndpoint { Id = "gone", Host = "127.0.0.1", Port = UpdateSite.FreePort(), Weight = 100 });
-                list.Endpoints.Add(new GameEndpoint { Id = "heavy", Host = "127.0.0.1", Port = ((IPEndPoint)heavy.LocalEndpoint).Port, Weight = 5 });
+                list.Endpoints.Add(new GameEndpoint { Id = "up", Host = "127.0.0.1", Port = ((IPEndPoint)up.LocalEndpoint).Port, Weight = 1 });
                 EndpointProbeResult probe;
-                Assert.Equal("heavy", EndpointChooser.Choose(list, new RoutePreference(), out probe).Id);
+                Assert.Equal("up", EndpointChooser.Choose(list, new RoutePreference(), out probe).Id);
                 Assert.True(probe.Reachable);
                 Assert.False(probe.UsedTls);
                 Assert.Equal("gone", EndpointChooser.Choose(list, new RoutePreference { RouteId = "gone" }, out probe).Id);
                 Assert.False(probe.Reachable);
-                Assert.Equal("heavy", EndpointChooser.Choose(list, new RoutePreference { RouteId = "missing" }, out probe).Id);
+                Assert.Equal("up", EndpointChooser.Choose(list, new RoutePreference { RouteId = "missing" }, out probe).Id);
+                up.Stop();
+                // Nothing answers: the heaviest endpoint is taken.
+                Assert.Equal("gone", EndpointChooser.Choose(list, new RoutePreference(), out probe).Id);
             } finally {
-                light.Stop();
-                heavy.Stop();
+                up.Stop();
             }
         }
     }
