@@ -7,6 +7,7 @@ using TorriTec.StandIns;
 using Xunit;
 
 namespace TorriTec.Launcher.Tests {
+    [Collection("Shared process state")]
     public class GameStartTests {
         /// <summary>A game folder with the stand-in game and a launcher.ini for the given update server and gateway.</summary>
         private static TempFolder GameFolder(string updateAddress, int gatewayPort) {

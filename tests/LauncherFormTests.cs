@@ -5,8 +5,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace TorriTec.Launcher.Tests {
-    /// <summary>LauncherText is process-wide, so the window's tests run one at a time.</summary>
-    [Collection("Program.Main")]
+    [Collection("Shared process state")]
     public class LauncherFormTests {
         private static UpdateSite Site() {
             return new UpdateSite(delegate(TempFolder served) {

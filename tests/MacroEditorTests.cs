@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace TorriTec.Launcher.Tests {
+    [Collection("Shared process state")]
     public class MacroEditorTests {
         internal const string Amc = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Root><DefaultMacro><KeyDown><Syntax>\n"
             + "KeyDown Q 1\nDelay 120 ms\nKeyUp Q 1\n</Syntax></KeyDown><KeyUp><Syntax></Syntax></KeyUp>"

@@ -7,8 +7,8 @@ using TorriTec.Diagnostics;
 using Xunit;
 
 namespace TorriTec.Launcher.Tests {
-    /// <summary>Program.Main reads the test folder itself, so these run one at a time.</summary>
-    [Collection("Program.Main")]
+    /// <summary>Program.Main reads the test folder itself; tests that share the process's windows or texts run one at a time.</summary>
+    [Collection("Shared process state")]
     public class StartupTests {
         private static int Main(params string[] args) {
             MethodInfo main = typeof(LauncherConfig).Assembly.GetType("TorriTec.Launcher.Program")
