@@ -109,7 +109,16 @@ namespace TorriTec.ClientRelease {
             Stopwatch clock = Stopwatch.StartNew();
             while (!File.Exists(path) && !game.HasExited && clock.ElapsedMilliseconds < 10000) Thread.Sleep(50);
             if (game.HasExited || !File.Exists(path)) return;
-            using (MacroSession session = new MacroSession(root, new MacroBlock(path, () => !game.HasExited), (uint)game.Id, () => game.HasExited, GuardPresentation.Panel)) {
+            MacroSession session;
+            try {
+                session = new MacroSession(root, new MacroBlock(path, () => !game.HasExited), (uint)game.Id, () => game.HasExited, GuardPresentation.Panel);
+            } catch (Exception ex) {
+                // The game goes on without macros; the panel says why.
+                Console.Error.WriteLine("macros unavailable: " + ex.Message);
+                if (GuardPresentation.Panel != null) GuardPresentation.Panel.SetStatus(ex.Message);
+                return;
+            }
+            using (session) {
                 while (!game.HasExited) {
                     session.Tick(clock.ElapsedMilliseconds);
                     Thread.Sleep(20);
