@@ -110,9 +110,12 @@ namespace TorriTec.ClientRelease {
             while (!File.Exists(path) && !game.HasExited && clock.ElapsedMilliseconds < 10000) Thread.Sleep(50);
             if (game.HasExited || !File.Exists(path)) return;
             MacroSession session;
+            MacroBlock block = null;
             try {
-                session = new MacroSession(root, new MacroBlock(path, () => !game.HasExited), (uint)game.Id, () => game.HasExited, GuardPresentation.Panel);
+                block = new MacroBlock(path, () => !game.HasExited);
+                session = new MacroSession(root, block, (uint)game.Id, () => game.HasExited, GuardPresentation.Panel);
             } catch (Exception ex) {
+                if (block != null) block.Dispose();
                 // The game goes on without macros; the panel says why.
                 Console.Error.WriteLine("macros unavailable: " + ex.Message);
                 if (GuardPresentation.Panel != null) GuardPresentation.Panel.SetStatus(ex.Message);

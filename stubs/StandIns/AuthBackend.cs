@@ -108,7 +108,7 @@ namespace TorriTec.StandIns {
                 if (spki.Length != 91 || signature.Length != 64) return null;
                 ECPublicKeyParameters key = PublicKeyFactory.CreateKey(spki) as ECPublicKeyParameters;
                 if (key == null) return null;
-                string message = "dorvedor-launcher-auth-v1\nPOST\n" + path + "\n" + Hex(spki) + "\n" + timestamp + "\n" + nonce + "\n" + Hex(body) + "\n";
+                string message = "dorvedor-launcher-auth-v1\nPOST\n" + path + "\n" + Sha256Hex(spki) + "\n" + timestamp + "\n" + nonce + "\n" + Sha256Hex(body) + "\n";
                 byte[] bytes = Encoding.UTF8.GetBytes(message);
                 Sha256Digest sha = new Sha256Digest();
                 byte[] digest = new byte[32];
@@ -257,7 +257,7 @@ namespace TorriTec.StandIns {
             return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
         }
 
-        private static string Hex(byte[] data) {
+        private static string Sha256Hex(byte[] data) {
             using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
         }
 
