@@ -91,10 +91,17 @@ namespace TorriTec.Launcher.Tests {
                     form.TestClick(Centre(SkinLayout.LanguageMenuRowBounds(8, 2)));
                     Assert.Equal("language=de\r\n", File.ReadAllText(site.Game.File("language.ini")));
                     form.TestClick(Centre(SkinLayout.LanguageButton));
+                    form.TestClick(Centre(SkinLayout.LanguageButton));
+                    form.TestClick(Centre(SkinLayout.LanguageMenuRowBounds(8, 0)));
+                    Assert.False(LauncherText.Russian);
+                    form.TestClick(Centre(SkinLayout.LanguageButton));
                     form.TestClick(Centre(SkinLayout.LanguageMenuRowBounds(8, 0)));
                     Assert.True(LauncherText.Russian);
+                    Assert.Equal("Игра готова к запуску.", form.StatusText);
                     form.TestClick(Centre(SkinLayout.RouteButton));
                     form.TestClick(Centre(SkinLayout.RouteMenuRowBounds(3, true, 1)));
+                    form.TestClick(Centre(SkinLayout.RouteButton));
+                    form.TestClick(Centre(SkinLayout.RouteMenuFooterBounds(3, true)));
                     form.TestClick(Centre(SkinLayout.RouteButton));
                     form.TestClick(Centre(SkinLayout.RouteMenuFooterBounds(3, true)));
                     Assert.Equal("route=eu-1\ntls=0\n", File.ReadAllText(Path.Combine(site.Game.Path, ".dorvedor-update", "route-preference.ini")));
