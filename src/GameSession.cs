@@ -249,6 +249,8 @@ namespace TorriTec.Launcher {
                 MacroEditorForm editor = new MacroEditorForm(settingsPath, false, language);
                 editor.ProfileSaved += delegate(MacroProfile saved) { ProfileSaved(saved); };
                 editor.FormClosed += delegate { editor.Dispose(); };
+                // Mono centres an owned window on its owner, and the panel sits at the top right.
+                editor.StartPosition = FormStartPosition.CenterScreen;
                 editor.Show(panel);
             } catch (Exception ex) {
                 MessageBox.Show(panel, text["openError"] + "\r\n" + ex.Message, text["errorTitle"], MessageBoxButtons.OK, MessageBoxIcon.Error);

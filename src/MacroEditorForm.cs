@@ -197,7 +197,9 @@ namespace TorriTec.Launcher {
             steps.SelectionMode = DataGridViewSelectionMode.FullRowSelect; steps.MultiSelect = false; steps.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             steps.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             steps.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells;
-            steps.DefaultCellStyle.Padding = new Padding(2, 4, 2, 4);
+            // The rows get their height from MinimumHeight, not from vertical cell padding: Mono
+            // draws no text in a cell with vertical padding.
+            steps.DefaultCellStyle.Padding = new Padding(2, 0, 2, 0); steps.RowTemplate.MinimumHeight = Font.Height + 8;
             steps.BackgroundColor = Ink; steps.BorderStyle = BorderStyle.None; steps.GridColor = Color.FromArgb(57, 52, 43);
             steps.EnableHeadersVisualStyles = false; steps.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.Single;
             steps.ColumnHeadersDefaultCellStyle.BackColor = Raised; steps.ColumnHeadersDefaultCellStyle.ForeColor = Gold;
@@ -208,15 +210,18 @@ namespace TorriTec.Launcher {
             steps.DefaultCellStyle.SelectionBackColor = Color.FromArgb(58, 57, 46); steps.DefaultCellStyle.SelectionForeColor = Color.FromArgb(255, 249, 221);
             steps.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
             steps.CellPainting += delegate(object sender, DataGridViewCellPaintingEventArgs e) {
-                // Only data cells of the action column are drawn by hand, as text plus a dropdown
-                // arrow. Header cells and other columns paint normally.
+                // Only data cells of the action column are drawn by hand, as the display name of the
+                // cell's action plus a dropdown arrow. Header cells and other columns paint normally.
                 if (e.RowIndex < 0 || e.ColumnIndex != 0) return;
                 e.Paint(e.ClipBounds, e.PaintParts & ~(DataGridViewPaintParts.Border | DataGridViewPaintParts.ContentForeground));
                 bool selectedRow = (e.State & DataGridViewElementStates.Selected) != 0;
                 // The text area is narrowed by the cell height so it does not run under the square
                 // arrow at the right.
                 Rectangle text = Rectangle.Inflate(e.CellBounds, -7, -2); text.Width -= e.CellBounds.Height;
-                TextRenderer.DrawText(e.Graphics, Convert.ToString(e.FormattedValue), e.CellStyle.Font, text, selectedRow ? e.CellStyle.SelectionForeColor : e.CellStyle.ForeColor, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+                // The name is looked up in the column's items: Mono gives FormattedValue as the raw value.
+                string shown = Convert.ToString(e.FormattedValue);
+                foreach (StepAction action in (StepAction[])((DataGridViewComboBoxColumn)steps.Columns[0]).DataSource) if (action.Value.Equals(e.Value)) shown = action.Name;
+                TextRenderer.DrawText(e.Graphics, shown, e.CellStyle.Font, text, selectedRow ? e.CellStyle.SelectionForeColor : e.CellStyle.ForeColor, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                 DrawArrow(e.Graphics, new Rectangle(e.CellBounds.Right - e.CellBounds.Height, e.CellBounds.Y, e.CellBounds.Height, e.CellBounds.Height), false);
                 e.Handled = true;
             };
