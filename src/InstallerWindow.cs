@@ -213,9 +213,9 @@ namespace TorriTec.Launcher
             bool usable = false;
             try
             {
-                // GetFullPath throws on malformed text, which leaves usable false. An empty field
-                // is rejected before the call.
-                usable = chosen.Length > 0 && Path.IsPathRooted(Path.GetFullPath(chosen));
+                // A relative name is refused, and GetFullPath throws on malformed text, which
+                // leaves usable false. An empty field is rejected before the call.
+                usable = chosen.Length > 0 && Path.IsPathRooted(chosen) && Path.IsPathRooted(Path.GetFullPath(chosen));
             }
             catch (Exception) { }
             if (!usable)
@@ -679,6 +679,7 @@ namespace TorriTec.Launcher
             g.DrawImage(_skin.BarFill, trough);
             // Restores the clip so later drawing in this paint is not confined to the bar.
             g.Clip = previous;
+            previous.Dispose();
         }
 
         protected override void Dispose(bool disposing)

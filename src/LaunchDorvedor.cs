@@ -302,7 +302,7 @@ namespace TorriTec.Launcher
                 {
                     return false;
                 }
-                string text = new UTF8Encoding(false).GetString(File.ReadAllBytes(path));
+                string text = new UTF8Encoding(false, true).GetString(File.ReadAllBytes(path));
                 string[] lines = text.Split(new char[] { '\n' });
                 bool stored = false;
                 foreach (string raw in lines)
@@ -336,6 +336,7 @@ namespace TorriTec.Launcher
             catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; }
             catch (LauncherException) { return false; }
+            catch (DecoderFallbackException) { return false; }
         }
 
         private static bool IniPair(string raw, out string key, out string value)
