@@ -66,6 +66,7 @@ namespace TorriTec.Launcher.Tests {
         }
     }
 
+    [Collection("Shared process state")]
     public class MacroSessionTests {
         private static MacroProfile Profile() {
             MacroProfile profile = MacroProfile.CreateDefault();
