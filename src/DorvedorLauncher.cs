@@ -1,14 +1,6 @@
 using System;
-using System.Numerics;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.Management;
-using Microsoft.Win32;
-using System.IO.Compression;
-using System.Runtime.Serialization.Json;
 
 namespace TorriTec.Launcher
 {

@@ -4,18 +4,12 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Authentication;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Threading;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Xml.Serialization;
 
 namespace TorriTec.Launcher {
     /// <summary>

@@ -9,7 +9,6 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Windows.Forms;
-using TorriTec.Diagnostics;
 
 namespace TorriTec.Launcher
 {

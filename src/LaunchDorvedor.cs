@@ -5,13 +5,10 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
-using System.Windows.Forms;
 using System.Text;
 using System.Threading;
 using System.Globalization;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Management;
 
 namespace TorriTec.Launcher
 {

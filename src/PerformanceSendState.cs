@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace TorriTec.Launcher {
     [System.Runtime.Serialization.DataContractAttribute]

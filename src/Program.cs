@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Management;
 using System.Windows.Forms;
 using TorriTec.ClientRelease;
 using TorriTec.Diagnostics;
