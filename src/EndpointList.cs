@@ -67,7 +67,7 @@ namespace TorriTec.Launcher {
             RoutePreference preference = new RoutePreference();
             if (string.IsNullOrEmpty(root)) return preference;
             try {
-                string maintenanceDirectory = Path.Combine(root, ".dorvedor-update");
+                string maintenanceDirectory = Path.Combine(root, FirstRun.StateDirectoryName);
                 string path = Path.Combine(maintenanceDirectory, FileName);
                 FileInfo info = new FileInfo(path);
                 // The file must be 1 to 256 bytes and not a reparse point.
@@ -118,7 +118,7 @@ namespace TorriTec.Launcher {
                 ? AutoId : preference.RouteId;
             string content = "route=" + routeId + "\ntls=" + (preference.UseTls ? "1" : "0") + "\n";
             try {
-                string directory = Path.Combine(root, ".dorvedor-update");
+                string directory = Path.Combine(root, FirstRun.StateDirectoryName);
                 Directory.CreateDirectory(directory);
                 string path = Path.Combine(directory, FileName);
                 if (File.Exists(path)) {

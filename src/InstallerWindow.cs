@@ -63,7 +63,7 @@ namespace TorriTec.Launcher
 
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(700, 450);
+            ClientSize = new Size(SkinLayout.WindowWidth, SkinLayout.WindowHeight);
             MaximizeBox = false;
             MinimizeBox = false;
             // Every control and painted element uses fixed pixel coordinates laid over the 700x450
@@ -263,7 +263,7 @@ namespace TorriTec.Launcher
             try
             {
                 Directory.CreateDirectory(_target);
-                Directory.CreateDirectory(Path.Combine(_target, ".dorvedor-update"));
+                Directory.CreateDirectory(Path.Combine(_target, FirstRun.StateDirectoryName));
                 LauncherConfig config = LauncherConfig.Load(_ownRoot);
                 UpdateClient updater = new UpdateClient(config, _target);
 
@@ -282,7 +282,7 @@ namespace TorriTec.Launcher
                 {
                     File.Copy(sourceIni, Path.Combine(_target, "launcher.ini"), true);
                 }
-                string launcher = Path.Combine(_target, "LaunchDorvedor.exe");
+                string launcher = Path.Combine(_target, FirstRun.LauncherFileName);
                 // The launcher must exist after the bootstrap install. Without it the install is
                 // reported as failed, and no shortcuts are created.
                 if (!File.Exists(launcher))
@@ -561,7 +561,7 @@ namespace TorriTec.Launcher
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.PixelOffsetMode = PixelOffsetMode.Half;
             g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-            g.DrawImage(_skin.InstallerBackground, 0, 0, 700, 450);
+            g.DrawImage(_skin.InstallerBackground, 0, 0, SkinLayout.WindowWidth, SkinLayout.WindowHeight);
 
             Image close = _closeButton.Hover ? _skin.CloseHover : _skin.CloseNormal;
             g.DrawImage(close, SkinLayout.CloseBox.X, SkinLayout.CloseBox.Y, SkinLayout.CloseBox.Width, SkinLayout.CloseBox.Height);
@@ -612,7 +612,7 @@ namespace TorriTec.Launcher
                     g.DrawString(_progress.TotalText, _valueFont, size,
                         new Rectangle(302, 338, 190, 14), numeric);
                 }
-                Rectangle trough = new Rectangle(52, 355, 440, 26);
+                Rectangle trough = new Rectangle(SkinLayout.BarLeft, 355, SkinLayout.BarWidth, SkinLayout.BarHeight);
                 DrawTrough(g, trough, _progress.TotalFraction);
             }
         }

@@ -44,13 +44,12 @@ namespace TorriTec.Launcher
         public static readonly Rectangle CurrentFileLabel = new Rectangle(52, 340, 250, 14);
         public static readonly Rectangle CurrentFileValue = new Rectangle(302, 340, 190, 14);
         /// <summary>
-        /// Keep in step with BarLeft, BarWidth and BarHeight. The label and value above it span the
-        /// same 250 + 190 = 440 px.
+        /// The label and value above it span the same 250 + 190 = 440 px as BarWidth.
         /// </summary>
-        public static readonly Rectangle CurrentTrough = new Rectangle(52, 355, 440, 26);
+        public static readonly Rectangle CurrentTrough = new Rectangle(BarLeft, 355, BarWidth, BarHeight);
         public static readonly Rectangle TotalLabel = new Rectangle(52, 384, 250, 14);
         public static readonly Rectangle TotalValue = new Rectangle(302, 384, 190, 14);
-        public static readonly Rectangle TotalTrough = new Rectangle(52, 399, 440, 26);
+        public static readonly Rectangle TotalTrough = new Rectangle(BarLeft, 399, BarWidth, BarHeight);
         public static readonly Rectangle StatusLabel = new Rectangle(52, 429, 240, 14);
         public static readonly Rectangle WebsiteLink = new Rectangle(292, 429, 200, 14);
         public static readonly Rectangle LanguageButton = new Rectangle(616, 6, 46, 22);
@@ -93,7 +92,7 @@ namespace TorriTec.Launcher
         public static Rectangle RouteMenu(int rows, bool hasFooter)
         {
             // The footer adds 26 + 4. For 2 rows with a footer: 24 + 52 + 6 + 30 = 112.
-            int height = RouteMenuHeader + rows * RouteMenuRow + LanguageMenuPadding + (hasFooter ? RouteMenuFooter + 4 : 0);
+            int height = RouteMenuHeader + rows * RouteMenuRow + RouteMenuPadding + (hasFooter ? RouteMenuFooter + 4 : 0);
             Rectangle button = RouteButton;
             // Left-aligned with the route button, unlike the language menu, which is
             // right-aligned.
@@ -103,22 +102,22 @@ namespace TorriTec.Launcher
         public static Rectangle RouteMenuRowBounds(int rows, bool hasFooter, int index)
         {
             Rectangle menu = RouteMenu(rows, hasFooter);
-            return new Rectangle(menu.X + LanguageMenuPadding, menu.Y + RouteMenuHeader + index * RouteMenuRow,
-                menu.Width - LanguageMenuPadding * 2, RouteMenuRow);
+            return new Rectangle(menu.X + RouteMenuPadding, menu.Y + RouteMenuHeader + index * RouteMenuRow,
+                menu.Width - RouteMenuPadding * 2, RouteMenuRow);
         }
 
         public static Rectangle RouteMenuFooterBounds(int rows, bool hasFooter)
         {
             Rectangle menu = RouteMenu(rows, hasFooter);
             // 4 px below the last row: for 2 rows, Y = 33 + 24 + 52 + 4 = 113.
-            return new Rectangle(menu.X + LanguageMenuPadding, menu.Y + RouteMenuHeader + rows * RouteMenuRow + 4,
-                menu.Width - LanguageMenuPadding * 2, RouteMenuFooter);
+            return new Rectangle(menu.X + RouteMenuPadding, menu.Y + RouteMenuHeader + rows * RouteMenuRow + 4,
+                menu.Width - RouteMenuPadding * 2, RouteMenuFooter);
         }
     }
 
     internal sealed class LauncherConfig
     {
-        public string UpdateBaseUrl = DecodeAddress("~30:qh6SAnWv3g0+dqvZCkB1o9QLPGqczgIxp9gIPnWk");
+        public string UpdateBaseUrl = DecodeAddress(ProductionUpdateBase);
         public string WebsiteUrl = WebsiteNews.SiteRoot;
         public string ServerName = "dorvedor";
         public string GameServerHost = DecodeAddress("~15:c6vgDj91qtgJQHGf0QM3");
@@ -523,9 +522,9 @@ namespace TorriTec.Launcher
         {
             // The target is always set, even when the folder turns out to be installed already.
             suggestedTarget = PlannedTarget(root);
-            string appExe = Path.Combine(root, "dorvedor.exe");
-            string updateExe = Path.Combine(root, "AMo.exe");
-            if (File.Exists(appExe) || File.Exists(updateExe))
+            string brandedExe = Path.Combine(root, GameImage.BrandedName);
+            string legacyExe = Path.Combine(root, GameImage.LegacyName);
+            if (File.Exists(brandedExe) || File.Exists(legacyExe))
             {
                 return false;
             }

@@ -205,7 +205,7 @@ namespace TorriTec.Launcher {
                     // hash, are part of the signed bytes. Any change must be matched by the
                     // verifier.
                     var message =
-                        "dorvedor-launcher-auth-v1\n" +
+                        SignatureDomain + "\n" +
                         "POST\n" +
                         canonicalPath + "\n" +
                         spkiHash + "\n" +

@@ -564,7 +564,7 @@ namespace TorriTec.Launcher {
             // This matches one validator message by its exact English text and replaces it with
             // the localized duration text. If that text changes, the raw message is shown instead.
             // Every other message is shown unchanged.
-            string message = ex is MacroValidationException && ex.Message.IndexOf("Each delay and the complete pass must fit within 24 hours.", StringComparison.Ordinal) >= 0
+            string message = ex is MacroValidationException && ex.Message.IndexOf(MacroValidator.DurationMessage, StringComparison.Ordinal) >= 0
                 ? strings["durationLimit"] : ex.Message;
             feedback.ForeColor = ErrorText; feedback.Text = strings["operationError"] + "\r\n" + message;
         }
