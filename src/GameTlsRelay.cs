@@ -243,8 +243,7 @@ namespace TorriTec.Launcher {
                 ip.AddressFamily != AddressFamily.InterNetwork) {
                 return false;
             }
-            bool allowLoopback = false;
-            if (!allowLoopback && IPAddress.IsLoopback(ip)) {
+            if (IPAddress.IsLoopback(ip)) {
                 return false;
             }
             address = ip;
@@ -317,8 +316,7 @@ namespace TorriTec.Launcher {
                     SafeCloseClient(local);
                     break;
                 }
-                TcpClient accepted = local;
-                Thread worker = new Thread(delegate() { HandleConnection(accepted, offset); });
+                Thread worker = new Thread(delegate() { HandleConnection(local, offset); });
                 worker.IsBackground = true;
                 worker.Start();
             }
@@ -340,19 +338,17 @@ namespace TorriTec.Launcher {
                 if (string.IsNullOrEmpty(sni)) {
                     return;
                 }
-                int connectTimeout = ConnectTimeoutMs;
-                int handshakeTimeout = HandshakeTimeoutMs;
                 for (int attempt = 0; attempt < 2; attempt++) {
                     SslProtocols requested = (SslProtocols)Thread.VolatileRead(ref _preferredProtocols);
                     upstream = new TcpClient(AddressFamily.InterNetwork);
                     upstream.NoDelay = true;
                     TrackClient(upstream);
-                    if (!ConnectWithTimeout(upstream, _targetIp, Endpoint.TlsPort, connectTimeout)) {
+                    if (!ConnectWithTimeout(upstream, _targetIp, Endpoint.TlsPort, ConnectTimeoutMs)) {
                         return;
                     }
                     ssl = new SslStream(upstream.GetStream(), false, ValidateServerCertificate);
                     try {
-                        if (!AuthenticateWithTimeout(ssl, upstream, sni, requested, handshakeTimeout)) {
+                        if (!AuthenticateWithTimeout(ssl, upstream, sni, requested, HandshakeTimeoutMs)) {
                             return;
                         }
                         if (!IsModernTls(ssl.SslProtocol)) {
@@ -383,19 +379,15 @@ namespace TorriTec.Launcher {
                 localClient.ReceiveTimeout = 0;
                 localClient.SendTimeout = 0;
                 localStream = localClient.GetStream();
-                Stream localRef = localStream;
-                Stream sslRef = ssl;
-                TcpClient localCloseRef = localClient;
-                TcpClient upstreamCloseRef = upstream;
                 // The reverse thread copies client to server. When the client ends, it half-closes
                 // the upstream send so the server sees end of stream while replies still flow
                 // back.
                 reverse = new Thread(delegate() {
                     try {
-                        Pump(localRef, sslRef);
+                        Pump(localStream, ssl);
                     } catch (Exception) {
                     } finally {
-                        SafeShutdownSend(upstreamCloseRef);
+                        SafeShutdownSend(upstream);
                     }
                 });
                 reverse.IsBackground = true;
@@ -404,7 +396,7 @@ namespace TorriTec.Launcher {
                 // bounded Join lets finally close both sockets, which unblocks a reverse pump
                 // still reading.
                 Pump(ssl, localStream);
-                SafeShutdownSend(localCloseRef);
+                SafeShutdownSend(localClient);
                 reverse.Join(2000);
             } catch (Exception) {
                 // Fail-closed relay: any socket/TLS error on this connection closes both sides in finally.

@@ -58,10 +58,9 @@ namespace TorriTec.Launcher
 
         public static Rectangle LanguageMenu(int rows)
         {
-            Rectangle button = LanguageButton;
             // The menu's right edge lines up with the button's and it opens 5 px below it. For 3
             // rows: X = 662 - 168 = 494, Y = 28 + 5 = 33, height = 24 + 75 + 6 = 105.
-            return new Rectangle(button.Right - LanguageMenuWidth, LanguageButton.Bottom + 5,
+            return new Rectangle(LanguageButton.Right - LanguageMenuWidth, LanguageButton.Bottom + 5,
                 LanguageMenuWidth, LanguageMenuHeader + rows * LanguageMenuRow + LanguageMenuPadding);
         }
 
@@ -93,10 +92,9 @@ namespace TorriTec.Launcher
         {
             // The footer adds 26 + 4. For 2 rows with a footer: 24 + 52 + 6 + 30 = 112.
             int height = RouteMenuHeader + rows * RouteMenuRow + RouteMenuPadding + (hasFooter ? RouteMenuFooter + 4 : 0);
-            Rectangle button = RouteButton;
             // Left-aligned with the route button, unlike the language menu, which is
             // right-aligned.
-            return new Rectangle(button.X, RouteButton.Bottom + 5, RouteMenuWidth, height);
+            return new Rectangle(RouteButton.X, RouteButton.Bottom + 5, RouteMenuWidth, height);
         }
 
         public static Rectangle RouteMenuRowBounds(int rows, bool hasFooter, int index)

@@ -1,19 +1,20 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace TorriTec.Launcher {
-    [System.Runtime.Serialization.DataContractAttribute]
+    [DataContract]
     internal sealed class PerformanceSendState {
-        [System.Runtime.Serialization.DataMemberAttribute(Order = 0)] internal long LastReportTicks;
-        [System.Runtime.Serialization.DataMemberAttribute(Order = 1)] internal long LastAttemptTicks;
-        [System.Runtime.Serialization.DataMemberAttribute(Order = 2)] internal string Secret;
-        [System.Runtime.Serialization.DataMemberAttribute(Order = 3)] internal string ZipSha;
-        [System.Runtime.Serialization.DataMemberAttribute(Order = 4)] internal bool Acknowledged;
-        [System.Runtime.Serialization.DataMemberAttribute(Order = 5)] internal bool AttemptUnknown;
+        [DataMember(Order = 0)] internal long LastReportTicks;
+        [DataMember(Order = 1)] internal long LastAttemptTicks;
+        [DataMember(Order = 2)] internal string Secret;
+        [DataMember(Order = 3)] internal string ZipSha;
+        [DataMember(Order = 4)] internal bool Acknowledged;
+        [DataMember(Order = 5)] internal bool AttemptUnknown;
         /// <summary>
         /// Null or zero values here are left out when serialized.
         /// </summary>
-        [System.Runtime.Serialization.DataMemberAttribute(Order = 6, EmitDefaultValue = false)] internal string ObservationSha;
-        [System.Runtime.Serialization.DataMemberAttribute(Order = 7, EmitDefaultValue = false)] internal long ObservationBytes;
+        [DataMember(Order = 6, EmitDefaultValue = false)] internal string ObservationSha;
+        [DataMember(Order = 7, EmitDefaultValue = false)] internal long ObservationBytes;
 
         /// <summary>
         /// A new report needs the previous one confirmed or its send outcome unknown, one day since

@@ -99,8 +99,8 @@ namespace TorriTec.Launcher {
                 return 0;
             } catch (Exception ex) {
                 LauncherDiagnosticSession.Outcome("failure", ex.GetType().Name + ": " + ex.Message);
-                string message = "The TorriTec launcher could not start:\n\n";
-                message = LauncherText.Pick("Не удалось запустить лаунчер TorriTec:\n\n", message);
+                string message = LauncherText.Pick("Не удалось запустить лаунчер TorriTec:\n\n",
+                    "The TorriTec launcher could not start:\n\n");
                 MessageBox.Show(message + ex.Message, "TorriTec", MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
                 return 1;
