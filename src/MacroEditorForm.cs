@@ -320,13 +320,13 @@ namespace TorriTec.Launcher {
                     editor.RowStyles[0].Height = FlowHeight(identity, width);
                     editor.RowStyles[1].Height = FlowHeight(options, width);
                     int toolbarAvailable = width - toolbar.Margin.Horizontal;
-                    int row = FlowHeight(actions, toolbarAvailable);
+                    int first = FlowHeight(actions, toolbarAvailable);
                     int second = FlowHeight(management, toolbarAvailable);
-                    toolbar.RowStyles[0].Height = row;
+                    toolbar.RowStyles[0].Height = first;
                     toolbar.RowStyles[1].Height = second;
                     // For example, two button rows of 35 and 35 with a toolbar margin of 3 on each
                     // side give 35 + 35 + 6 = 76.
-                    editor.RowStyles[3].Height = row + second + toolbar.Margin.Vertical;
+                    editor.RowStyles[3].Height = first + second + toolbar.Margin.Vertical;
                 } finally { fitting = false; }
             };
             FormClosing += ConfirmClose;

@@ -51,7 +51,7 @@ transport.Heartbeat();var feedback=transport.Read();if(!CheckSafety(feedback))re
 if(releaseRequired&&awaiting==0){ClearNow();return;}
 // A keystroke published before the first Tick starts its timeout at this Tick. For example, sent
 // at 5000 and still unacknowledged at 7000 means a timeout.
-if(awaiting!=0){if(!sentClockKnown){sentAt=clock;sentClockKnown=true;}if(feedback.AppliedSequence==awaiting){AcceptAck();if(awaiting!=0)return;}else{if(clock-sentAt>=AckTimeout){bool was=clearing;RecordInterruption(MacroStopReason.AckTimeout);running=-1;queued=-1;autoNext=null;ResetTiming();status="Клиент не подтвердил макрос: тайм-аут";if(!was)ClearNow();}return;}}
+if(awaiting!=0){if(!sentClockKnown){sentAt=clock;sentClockKnown=true;}if(feedback.AppliedSequence==awaiting){AcceptAck();if(awaiting!=0)return;}else{if(clock-sentAt>=AckTimeout){bool wasClearing=clearing;RecordInterruption(MacroStopReason.AckTimeout);running=-1;queued=-1;autoNext=null;ResetTiming();status="Клиент не подтвердил макрос: тайм-аут";if(!wasClearing)ClearNow();}return;}}
 if(running==-1&&queued!=-1){running=queued;queued=-1;step=0;ResetTiming();status="Выполняется: "+(running==AutoSlot?"Macro 0":profile.Slots[running].Name);}
 if(running==-1)return;
 bool auto=running==AutoSlot;
