@@ -29,7 +29,7 @@ namespace TorriTec.Launcher {
         private const int ProtocolTls12 = 3072;
         private const int ProtocolTls13 = 12288;
         /// <summary>
-        /// Shared by every relay and probe in the process. The shown code only ever lowers it to
+        /// Shared by every relay and probe in the process. It is only ever lowered, to
         /// TLS 1.2, so one rejected TLS 1.3 handshake makes all later handshakes request 1.2 only.
         /// </summary>
         private static int _preferredProtocols = ProtocolTls12 | ProtocolTls13;

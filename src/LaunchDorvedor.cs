@@ -381,12 +381,12 @@ namespace TorriTec.Launcher
                         // A stored copy of the old update origin is replaced by the
                         // current production base; any other address is kept.
                         Uri decodedUrl;
-                        string imageOrigin = DecodeAddress(ProductionUpdateOrigin);
+                        string productionOrigin = DecodeAddress(ProductionUpdateOrigin);
                         // The origin is compared both with and without a trailing slash, because
                         // AbsoluteUri of a bare host URL already ends in "/" while a path URL may
                         // not.
                         configuration.UpdateBaseUrl = Uri.TryCreate(value, UriKind.Absolute, out decodedUrl) &&
-                            (decodedUrl.AbsoluteUri == imageOrigin || decodedUrl.AbsoluteUri + "/" == imageOrigin) ?
+                            (decodedUrl.AbsoluteUri == productionOrigin || decodedUrl.AbsoluteUri + "/" == productionOrigin) ?
                             DecodeAddress(ProductionUpdateBase) : value;
                         break;
                     case "websiteurl":
