@@ -561,8 +561,7 @@ namespace TorriTec.Launcher {
             feedback.ForeColor = Gold; feedback.Text = strings["presetApplied"];
         }
         private void ShowError(Exception ex) {
-            // This matches one validator message by its exact English text and replaces it with
-            // the localized duration text. If that text changes, the raw message is shown instead.
+            // The validator's duration message is replaced with the localized duration text.
             // Every other message is shown unchanged.
             string message = ex is MacroValidationException && ex.Message.IndexOf(MacroValidator.DurationMessage, StringComparison.Ordinal) >= 0
                 ? strings["durationLimit"] : ex.Message;
